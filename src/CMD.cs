@@ -87,7 +87,7 @@ namespace nsLocal
     );
 
     /// <summary>
-    /// F1 is bound to Help even though its handler does nothing.
+    /// F1 shows a short help text.
     /// </summary>
     public static readonly RoutedUICommand Help = new RoutedUICommand(
         "Show Help",

@@ -179,9 +179,13 @@ namespace nsLocal
 
     private void cmdAbout(object sender,ExecutedRoutedEventArgs e)
     {
+      MessageBox.Show(Settings.productName+" "+Settings.productVersion+"\r\n"+Settings.copyright+"\r\n"+Settings.companyName,"About");
     }
     private void cmdHelp(object sender,ExecutedRoutedEventArgs e)
     {
+      MessageBox.Show("Make a project with File > New, or open one with File > Open (its "+Settings.projFileName+" file).\r\n"
+        +"Actions > Refresh compares the database with the project's files; the other actions work on the selected rows.",
+        "Help");
     }
 
 
@@ -265,6 +269,7 @@ namespace nsLocal
     }
     private void cmdFilterCange(object sender,ExecutedRoutedEventArgs e)
     {
+      chkShowAll_Checked(sender,e);
     }
 
     #endregion commands

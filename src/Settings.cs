@@ -51,8 +51,8 @@ namespace nsLocal
         /// password was read.
         /// </summary>
         public static bool integrated = true;
-        public static string textEditorPath;
-        public static string fileDiffPath;
+        public static string textEditorPath = "";
+        public static string fileDiffPath = "";
         /// <summary>
         /// validateProject puts the server in place of $$$ and the database in place of ###, then
         /// appends the authentication part after the final semicolon.

@@ -13,6 +13,7 @@ namespace nsLocal
         public ucProjectSettings()
         {
             InitializeComponent();
+            dir.pathType = ucPath.PathType.eFolder;
         }
 
         /// <summary>

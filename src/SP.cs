@@ -59,7 +59,7 @@ namespace nsLocal
             if(mc.Count>0)
             {
                 GroupCollection gc=mc[0].Groups;
-                type = gc[1].Value;
+                type = gc[1].Value.ToUpperInvariant();
                 fullName = gc[2].Value;
                 // Brackets are dropped before splitting, so [dbo].[X] gives schema dbo and name X,
                 // and a name without a dot gives an empty schema.

@@ -20,6 +20,7 @@ namespace nsLocal
 
             txt = "create view V(a) as select 1";
             sp = SP.fromFile("v.sql", DateTime.MinValue, ref txt);
+            Assert.Equal("VIEW", sp.type);
             Assert.Equal("", sp.schema);
             Assert.Equal("V", sp.name);
             Assert.Equal("V", sp.fullName);

@@ -108,7 +108,8 @@ namespace nsLocal
       bShowAll = !bShowAll;
       lstResult.Items.Clear();
       // Rebuilds from the cached dictionary rather than calling compareSPs, so toggling the filter
-      // never hits the server or disk.
+      // never hits the server or disk. The lock keeps the file watchers from changing it meanwhile.
+      lock(spSync.dic)
       foreach(SpPair SpPair in spSync.dic.Values)
       {
         // The filter matches the literal status text, so a change to that wording in SpPair hides
@@ -260,6 +261,7 @@ namespace nsLocal
       using(new WaitCursor())
       {
         lstResult.Items.Clear();
+        lock(spSync.dic)
         foreach(SpPair SpPair in spSync.compareSPs())
         {
           if(bShowAll||SpPair.Status!="Not Changed")

@@ -35,14 +35,15 @@ namespace nsLocal
             SP sp = new SP((string)reader[0], (string)reader[1], (string)reader[2], (DateTime)reader[3], "");
             sp.text = (string)reader[4];
             string expStart = "[" + sp.schema+"].["+ sp.name + "]";
-            // When the definition does not already contain [schema].[name], every occurrence of
-            // the name found after CREATE is replaced with it. For example, CREATE PROCEDURE
-            // dbo.GetOrders becomes CREATE PROCEDURE [dbo].[GetOrders].
+            // When the definition does not already contain [schema].[name], the name found after
+            // CREATE is replaced with it there; the body is left as it is. For example, CREATE
+            // PROCEDURE dbo.GetOrders becomes CREATE PROCEDURE [dbo].[GetOrders].
             if (sp.text.IndexOf(expStart)<0)
             {
                 string foundType, foundSchema, foundName, foundFullName;
                 getTypeSchemaName(out foundType, out foundSchema, out foundName, out foundFullName, ref sp.text);
-                sp.text=sp.text.Replace(foundFullName, expStart);
+                Regex header = new Regex(@"^(\s*CREATE\s+" + foundType + @"\s+)" + Regex.Escape(foundFullName), RegexOptions.IgnoreCase | RegexOptions.Multiline);
+                sp.text = header.Replace(sp.text, m => m.Groups[1].Value + expStart, 1);
                 
             }
             sp.fullName = sp.schema + "." + sp.name;

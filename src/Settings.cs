@@ -54,8 +54,8 @@ namespace nsLocal
         public static string textEditorPath = "";
         public static string fileDiffPath = "";
         /// <summary>
-        /// validateProject puts the server in place of $$$ and the database in place of ###, then
-        /// appends the authentication part after the final semicolon.
+        /// validateProject starts from it and sets the server ($$$), the database (###) and the
+        /// authentication part.
         /// </summary>
         public static string connectionStringTemplate = "Data Source=$$$;Initial Catalog=###;";
         public static string connectionString = "";
@@ -287,17 +287,21 @@ namespace nsLocal
                 if (showIfError(!integrated && (user.Length==0 || pass.Length == 0), "Connection settings are invalid!")) return false;
                 if (projectDir[projectDir.Length-1]!='\\') projectDir = projectDir+'\\';
                 // For example, server localhost and database Sales give Data
-                // Source=localhost;Initial Catalog=Sales;Integrated Security=True;
-                connectionString = connectionStringTemplate.Replace("###", database).Replace("$$$", server);
+                // Source=localhost;Initial Catalog=Sales;Integrated Security=True. The builder
+                // quotes each value, so a ; or = in a name or password stays part of it.
+                SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder(connectionStringTemplate);
+                builder.DataSource = server;
+                builder.InitialCatalog = database;
                 if (integrated)
                 {
-                    connectionString = connectionString + "Integrated Security=True;";
+                    builder.IntegratedSecurity = true;
                 }
                 else
                 {
-                    connectionString = connectionString + "user=" + user + ";";
-                    connectionString = connectionString + "password=" + pass + ";";
+                    builder.UserID = user;
+                    builder.Password = pass;
                 }
+                connectionString = builder.ConnectionString;
                 string conErr = testConnection();
                 if (conErr != null)
                 {

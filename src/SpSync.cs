@@ -94,6 +94,7 @@ namespace nsLocal
                 pair.Message = "Table upload not supported";
                 return;
             }
+            if (pair.fileSp == null) return;
             string script = pair.fileSp.text;
             if (pair.serverSp != null)
             {
@@ -137,9 +138,9 @@ namespace nsLocal
                 }
                 catch (Exception e)
                 {
-                    // The cast assumes every failure is a SqlException; any other exception type
-                    // would throw InvalidCastException from this handler.
-                    foreach (SqlError err in ((SqlException)e).Errors)
+                    // A failure that is not a SqlException shows its own message.
+                    if (!(e is SqlException)) message = e.Message;
+                    else foreach (SqlError err in ((SqlException)e).Errors)
                     {
                         // Produces entries like "[line:3]Incorrect syntax...; " with one entry per
                         // server error.
@@ -187,7 +188,8 @@ namespace nsLocal
                 }
                 catch (Exception e)
                 {
-                    foreach (SqlError err in ((SqlException)e).Errors)
+                    if (!(e is SqlException)) message = e.Message;
+                    else foreach (SqlError err in ((SqlException)e).Errors)
                     {
                         message += String.Concat("[line:", err.LineNumber, "]", err.Message, "; ");
                     }
@@ -318,7 +320,6 @@ namespace nsLocal
         {
             FileSystemWatcher watchFolder = new FileSystemWatcher();
             watchList.Add(watchFolder);
-            watchFolder.Path = sPath;
             watchFolder.IncludeSubdirectories = false;
             watchFolder.Filter = "*.sql";
             watchFolder.NotifyFilter = NotifyFilters.FileName | NotifyFilters.LastWrite;
@@ -330,6 +331,7 @@ namespace nsLocal
             {
                 // Throws ArgumentException when the folder does not exist; in that case all
                 // watchers, including those already started, are stopped.
+                watchFolder.Path = sPath;
                 watchFolder.EnableRaisingEvents = true;
             }
             catch (ArgumentException)
@@ -341,7 +343,9 @@ namespace nsLocal
         private void OnFileRenamed(object sender, RenamedEventArgs e)
         {
             // The new name must still be a .sql file that exists; renames to other extensions are
-            // ignored.
+            // ignored. Watcher events come on pool threads, so dic is locked, as the window does
+            // while it reads it.
+            lock (dic)
             if (e.FullPath.EndsWith(".sql") && File.Exists(e.FullPath))
             {
                 DateTime writeTime = File.GetLastWriteTime(e.FullPath);
@@ -390,6 +394,7 @@ namespace nsLocal
 
         private void eventRaised(object sender, FileSystemEventArgs e)
         {
+            lock (dic)
             switch (e.ChangeType)
             {
                 // Deletions are ignored, so a removed file stays in the dictionary until the next
@@ -776,7 +781,7 @@ namespace nsLocal
             objLst.Sort();
 
             // Writes to a separate ".sorted.sql" file; the input is not overwritten.
-            using (StreamWriter sw = new StreamWriter(fileName.Replace(".sql", ".sorted.sql")))
+            using (StreamWriter sw = new StreamWriter(Path.ChangeExtension(fileName, ".sorted.sql")))
             {
                 foreach (ObjectScript os in objLst)
                 {

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using Xunit;
 
 namespace nsLocal
@@ -29,6 +30,25 @@ namespace nsLocal
             sp = SP.fromFile("n.sql", DateTime.MinValue, ref txt);
             Assert.Equal("UNDEFINED", sp.type);
             Assert.Equal("UNDEFINED", sp.fullName);
+        }
+
+        [Fact]
+        public void startActivityMonitoringSkipsMissingFolders()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(dir, "views"));
+            SpSync spSync = new SpSync();
+            try
+            {
+                Settings.projectDir = dir + Path.DirectorySeparatorChar;
+                spSync.startActivityMonitoring();
+            }
+            finally
+            {
+                spSync.abortAcitivityMonitoring();
+                Settings.projectDir = "";
+                Directory.Delete(dir, true);
+            }
         }
 
         [Theory]

@@ -41,7 +41,7 @@ namespace nsLocal
         }
 
         [Fact]
-        public void pushFile2ServerRefusesTables()
+        public void pushFile2ServerSkipsTablesAndServerOnlyObjects()
         {
             string text = "CREATE TABLE [dbo].[T] (\r\n[Id] int NOT NULL\r\n)";
             SpPair pair = new SpPair();
@@ -52,6 +52,27 @@ namespace nsLocal
 
             Assert.Equal("Table upload not supported", pair.Message);
             Assert.Equal(0, pair.IsValid);
+
+            pair = procedurePair(true);
+            pair.fileSp = null;
+            pair.updateStatus();
+            new SpSync().pushFile2Server(pair);
+            Assert.Equal(0, pair.IsValid);
+        }
+
+        [Fact]
+        public void serverStepsReportFailuresThatAreNotSqlErrors()
+        {
+            Settings.connectionString = "";
+            SpPair pair = procedurePair(true);
+            new SpSync().pushFile2Server(pair);
+            Assert.Equal(-1, pair.IsValid);
+            Assert.NotEqual("", pair.Message);
+
+            pair = procedurePair(false);
+            new SpSync().validateOnServer(pair);
+            Assert.Equal(-1, pair.IsValid);
+            Assert.NotEqual("", pair.Message);
         }
 
         [Fact]

@@ -350,7 +350,7 @@ namespace nsLocal
             conn.ConnectionString = connectionString;
             try
             {
-                using (SqlConnection con = conn)
+                using (conn)
                 {
 
                     SqlCommand cmd = new SqlCommand();

@@ -24,7 +24,6 @@ namespace nsLocal
         /// </summary>
         public Dictionary<string, SpPair> dic = new Dictionary<string, SpPair>();
 
-        FileSystemWatcher _watchFolder;
         List<FileSystemWatcher> watchList = new List<FileSystemWatcher>();
         DateTime lastChangeTime;
 
@@ -261,13 +260,12 @@ namespace nsLocal
             if (pair.fileSp == null) return;
             string file = pair.fileSp.fileName;
             string arguments;
-            Process proc;
             // With no difference to show, or no server side, the file alone opens in the text
             // editor.
             if (pair.status == "Not Changed" || pair.status == "File Only")
             {
                 arguments = "\"" + file + "\"";
-                proc = Process.Start(Settings.textEditorPath, arguments);
+                Process.Start(Settings.textEditorPath, arguments);
             }
             else
             {
@@ -275,11 +273,10 @@ namespace nsLocal
                 string tmpF = "SchemaVersion_tmp.sql";
                 File.WriteAllText(tmpF, pair.serverSp.text);
 
-                string tmpF2 = tmpF;
                 // The arguments are those of the configured diff tool; file is the left side and
                 // the server copy the right side.
-                arguments = "/e /x /u /wr /maximize /dl \"In File\" /dr \"On Server\" \"" + file + "\" \"" + tmpF2 + "\"";
-                proc = Process.Start(Settings.fileDiffPath, arguments);
+                arguments = "/e /x /u /wr /maximize /dl \"In File\" /dr \"On Server\" \"" + file + "\" \"" + tmpF + "\"";
+                Process.Start(Settings.fileDiffPath, arguments);
             }
         }
 
@@ -540,10 +537,8 @@ namespace nsLocal
                     SqlDataReader rdr = myCommand.ExecuteReader();
                     SpPair pair = null;
                     SP sp = null;
-                    string name;
                     while (rdr.Read())
                     {
-                        name = rdr[1].ToString();
                         if (rdr[2].ToString() == "TABLE")
                         {
                             // Tables are collected here and scripted after this reader is closed,

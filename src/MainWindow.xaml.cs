@@ -143,8 +143,8 @@ namespace nsLocal
     {
       Microsoft.Win32.OpenFileDialog dlg = new Microsoft.Win32.OpenFileDialog();
 
-      dlg.FileName = ".project.scv";
-      dlg.DefaultExt = ".scv";
+      dlg.FileName = Settings.projFileName;
+      dlg.DefaultExt = Settings.projFileExt;
       dlg.Filter = "SchemaVersion File (.project.scv)|.project.scv";
 
       bool? result = dlg.ShowDialog();
